@@ -59,7 +59,7 @@ public partial class LicenseSelectPage : ContentPage
     private void BuildCards()
     {
         var loc = Localization.Instance;
-        foreach (var (code, pc, jName, eName) in Categories)
+        foreach (var (code, productCode, jName, eName) in Categories)
         {
             var name = loc.IsJapanese ? jName : eName;
 
@@ -96,7 +96,7 @@ public partial class LicenseSelectPage : ContentPage
                 }
             }
 
-            var card = MakeCard(name, pc, statusText, statusColor);
+            var card = MakeCard(name, productCode, statusText, statusColor);
             ContentArea.Children.Add(card);
         }
     }
@@ -146,9 +146,7 @@ public partial class LicenseSelectPage : ContentPage
         border.SetDynamicResource(Border.StrokeProperty,          "CardBorder");
         border.SetDynamicResource(VisualElement.BackgroundColorProperty, "CardBg");
 
-        // The lambda captures this local, so each card opens its own product.
-        var pc = productCode;
-        border.GestureRecognizers.Add(new TapGestureRecognizer { Command = new Command(async () => await OpenLicensePage(pc)) });
+        border.GestureRecognizers.Add(new TapGestureRecognizer { Command = new Command(async () => await OpenLicensePage(productCode)) });
 
         return border;
     }
