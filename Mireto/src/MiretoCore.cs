@@ -93,7 +93,7 @@ namespace Mireto
                 throw new FileNotFoundException("File not found", path);
 
             var fsInfo = new FileInfo(path);
-            if (fsInfo.Length > 2147483647L)
+            if (fsInfo.Length > int.MaxValue)
                 throw new InvalidOperationException(
                     $"File too large ({fsInfo.Length / 1048576L:N0} MB). "
                     + "Maximum supported size is 2 GB.");
@@ -123,7 +123,7 @@ namespace Mireto
                 throw new FileNotFoundException("File not found", path);
 
             var fsInfo = new FileInfo(path);
-            if (fsInfo.Length > 2147483647L)
+            if (fsInfo.Length > int.MaxValue)
                 throw new InvalidOperationException(
                     $"File too large ({fsInfo.Length / 1048576L:N0} MB). "
                     + "Maximum supported size is 2 GB.");
