@@ -7,7 +7,6 @@ namespace Mireto;
 
 /// <summary>
 /// High-level API for mireto encryption/decryption.
-/// File: MiretoCore.cs
 /// </summary>
 public static class MiretoCore
 {

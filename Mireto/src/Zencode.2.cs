@@ -7,7 +7,6 @@ namespace Mireto;
 
 /// <summary>
 /// Low-level encryption operations.
-/// File: Zencode.cs
 /// </summary>
 public static class Zencode
 {
@@ -54,16 +53,16 @@ public static class Zencode
     /// </summary>
     public static byte[] XorTransform(byte[] input, string key)
     {
-        var keyInt = GenerateKey(key);
-        if (keyInt.Length == 0)
+        var keyArr = GenerateKey(key);
+        if (keyArr.Length == 0)
             throw new ArgumentException("Key is too short");
         
-        var keyLen = keyInt.Length;
+        var keyLen = keyArr.Length;
         var result = new byte[input.Length];
         
         for (var i = 0; i < input.Length; i++)
         {
-            result[i] = (byte)~(input[i] ^ (keyInt[i % keyLen] & 0xFF));
+            result[i] = (byte)~(input[i] ^ (keyArr[i % keyLen] & 0xFF));
         }
         
         return result;
